@@ -5,7 +5,7 @@ using SolroTix.Server.Auth;
 using SolroTix.Server.Data;
 using SolroTix.Server.Infrastructure;
 using SolroTix.Server.Services;
-using static SolroTix.Server.Infrastructure.Api;
+using static SolroTix.Server.Endpoints.Api;
 
 namespace SolroTix.Server.Endpoints;
 

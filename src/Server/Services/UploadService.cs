@@ -83,6 +83,37 @@ public sealed class UploadService(
 
     public string TempPath(string id) => Path.Combine(paths.UploadsDir, id + ".part");
 
+    // Starts a resumable upload. With skipKnown, a file the user already has is
+    // answered at once: a phone that sends its whole camera roll again sends nothing twice.
+    public async Task<IResult> CreateAsync(int userId, int deviceId, CreateUploadRequest req, bool skipKnown)
+    {
+        var sha = (req.Sha256 ?? "").Trim().ToLowerInvariant();
+        if (string.IsNullOrWhiteSpace(req.FileName)) return Api.Error(400, L.T("srv.fileNameRequired"));
+        if (req.Size < 1 || req.Size > MaxFileSize) return Api.Error(400, L.T("srv.badFileSize"));
+        if (sha.Length != 64 || !sha.All(char.IsAsciiHexDigit)) return Api.Error(400, L.T("srv.badSha256"));
+
+        if (skipKnown && await db.Assets.FirstOrDefaultAsync(a => a.UserId == userId && a.Sha256 == sha) is { } known)
+            return Results.Ok(new { status = "completed", id = known.Id, size = known.Size });
+
+        var name = StorageService.SafeFileName(req.FileName);
+        var upload = new Upload
+        {
+            Id = Guid.NewGuid().ToString("N"),
+            UserId = userId,
+            DeviceId = deviceId,
+            FileName = name,
+            Size = req.Size,
+            Sha256 = sha,
+            MimeType = string.IsNullOrWhiteSpace(req.MimeType) ? MimeTypes.For(name) : req.MimeType.Trim(),
+            TakenAt = SaneDate(req.TakenAt),
+            UpdatedAt = DateTime.UtcNow,
+        };
+        File.Create(TempPath(upload.Id)).Dispose();
+        db.Uploads.Add(upload);
+        await db.SaveChangesAsync();
+        return Pending(upload);
+    }
+
     public async Task<IResult> StatusAsync(int userId, string id)
     {
         var upload = await db.Uploads.FirstOrDefaultAsync(u => u.Id == id && u.UserId == userId);

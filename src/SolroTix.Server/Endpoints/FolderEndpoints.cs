@@ -90,7 +90,7 @@ public static class FolderEndpoints
         if (!OperatingSystem.IsWindows())
             return HostInfo.LinuxRoots(
                     Path.Combine(AppPaths.ResolveDataDir(Environment.GetCommandLineArgs()), "storage"))
-                .Select(r => (object)new { name = r.name, path = r.path, free = r.free, label = r.label })
+                .Select(r => (object)new { name = r.Label, path = r.Path, free = r.FreeBytes, label = r.Hint })
                 .ToList();
 
         var roots = new List<object>();

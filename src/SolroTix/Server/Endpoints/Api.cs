@@ -14,6 +14,8 @@ public static partial class Api
         => extra is null ? Results.Json(new { error = message }, statusCode: status)
                          : Results.Json(new { error = message, extra }, statusCode: status);
 
+    public static IResult Ok(object? value) => Results.Ok(value);
+
     [System.Text.RegularExpressions.GeneratedRegex("^[a-z0-9а-яёіїєґ][a-z0-9а-яёіїєґ._-]{1,31}$")]
     private static partial System.Text.RegularExpressions.Regex UsernameRegex();
 
