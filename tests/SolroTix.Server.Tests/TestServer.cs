@@ -22,6 +22,7 @@ public sealed class TestServer : IAsyncDisposable
     public int DiscoveryPort { get; } = FreePort();
     public HttpClient Anonymous { get; }
     public string Output => _output.ToString();
+    public bool HasExited => _process?.HasExited ?? true;
 
     private readonly System.Text.StringBuilder _output = new();
     private Process? _process;
