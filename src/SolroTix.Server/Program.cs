@@ -18,7 +18,7 @@ public static class Program
             Args = args,
             ContentRootPath = AppContext.BaseDirectory,
         });
-        builder.Host.UseWindowsService(o => o.ServiceName = "SolroTix");
+        builder.Host.UseWindowsService();
 
         var paths = new AppPaths(AppPaths.ResolveDataDir(args));
         var settings = new SettingsStore(paths);
