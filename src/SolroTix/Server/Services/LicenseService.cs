@@ -43,7 +43,7 @@ public sealed class LicenseService : BackgroundService
     /// <summary>
     /// The license server's public key (base64 SPKI). Its private half signs every licence.
     /// </summary>
-    const string PublicKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE3t3KhgLtmu/6IApchAOXksacM4ORtg1I2Ta2Zvh/pFOIxJCb8jUPaUTfJ8PbdxoVAWjhmnijX2Pm4kOzxNavpw==";
+    internal const string PublicKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE3t3KhgLtmu/6IApchAOXksacM4ORtg1I2Ta2Zvh/pFOIxJCb8jUPaUTfJ8PbdxoVAWjhmnijX2Pm4kOzxNavpw==";
 
     /// <summary>
     /// Where requests go when the configured license server cannot be reached.
