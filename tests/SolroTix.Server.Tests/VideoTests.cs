@@ -1,0 +1,58 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+
+namespace SolroTix.Server.Tests;
+
+public class VideoTests
+{
+    [Fact]
+    public async Task Worker_makes_an_h264_copy_and_marks_a_non_video_failed_once()
+    {
+        await using var server = await TestServer.StartAsync();
+        var client = await server.AdminAsync();
+
+        // Uploaded right after the start: the worker's first pass (after 40 s) gathers the videos.
+        var clip = Path.Combine(server.DataDir, "clip.avi");
+        await Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "testsrc=duration=1:size=320x240:rate=10",
+            "-f", "lavfi", "-i", "sine=duration=1", "-c:v", "mpeg4", "-c:a", "mp2", clip);
+        var video = await UploadAsync(client, "clip.avi", "video/x-msvideo", File.ReadAllBytes(clip));
+        var broken = await UploadAsync(client, "x.mp4", "video/mp4", "not a video at all"u8.ToArray());
+
+        var copy = Path.Combine(server.StoragePath, ".videos", "0", $"{video}.mp4");
+        var mark = Path.Combine(server.StoragePath, ".videos", "0", $"{broken}.mp4.failed");
+        await TestServer.Until(() => Task.FromResult(File.Exists(copy) && File.Exists(mark)), 120, "the video copies");
+        Assert.Equal("h264", (await Run("ffprobe", "-v", "error", "-select_streams", "v:0",
+            "-show_entries", "stream=codec_name", "-of", "csv=p=0", copy)).Trim());
+
+        // The worker passes again at once after each video; a failed one is not among them.
+        await Task.Delay(3000);
+        Assert.Single(Regex.Matches(server.Output, "Could not make a video copy"));
+    }
+
+    private static async Task<long> UploadAsync(HttpClient client, string name, string mimeType, byte[] bytes)
+    {
+        var sha256 = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
+        var created = await client.PostAsJsonAsync("/api/uploads",
+            new { fileName = name, size = bytes.Length, sha256, mimeType, takenAt = DateTime.UtcNow.AddDays(-1) });
+        var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("upload").GetString();
+        var patch = new HttpRequestMessage(HttpMethod.Patch, $"/api/uploads/{id}") { Content = new ByteArrayContent(bytes) };
+        patch.Headers.Add("Upload-Offset", "0");
+        var done = await (await client.SendAsync(patch)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("completed", done.GetProperty("status").GetString());
+        return done.GetProperty("id").GetInt64();
+    }
+
+    private static async Task<string> Run(string tool, params string[] args)
+    {
+        var psi = new ProcessStartInfo(tool) { RedirectStandardOutput = true };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        using var p = Process.Start(psi)!;
+        var output = await p.StandardOutput.ReadToEndAsync();
+        await p.WaitForExitAsync();
+        Assert.Equal(0, p.ExitCode);
+        return output;
+    }
+}
