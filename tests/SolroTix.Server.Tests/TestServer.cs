@@ -32,7 +32,21 @@ public sealed class TestServer : IAsyncDisposable
     public static async Task<TestServer> StartAsync(Action<ServerSettings>? configure = null,
         Action<AppDb>? seed = null, IDictionary<string, string>? env = null)
     {
-        var server = new TestServer();
+        // A free port can be taken by another process before the server binds it: then again, on new ports.
+        for (var attempt = 1; ; attempt++)
+        {
+            var server = new TestServer();
+            try { return await server.StartOnce(configure, seed, env); }
+            catch (PortTakenException) when (attempt < 3) { await server.DisposeAsync(); }
+        }
+    }
+
+    private sealed class PortTakenException(string message) : Exception(message);
+
+    private async Task<TestServer> StartOnce(Action<ServerSettings>? configure,
+        Action<AppDb>? seed, IDictionary<string, string>? env)
+    {
+        var server = this;
         var settings = new ServerSettings
         {
             Port = server.Port, HttpsPort = server.HttpsPort, DiscoveryPort = server.DiscoveryPort,
@@ -61,7 +75,9 @@ public sealed class TestServer : IAsyncDisposable
         server._process.BeginErrorReadLine();
         await Until(async () =>
         {
-            if (server._process.HasExited) throw new Exception("The server stopped:\n" + server.Output);
+            if (server._process.HasExited)
+                throw server.Output.Contains("address already in use", StringComparison.OrdinalIgnoreCase)
+                    ? new PortTakenException(server.Output) : new Exception("The server stopped:\n" + server.Output);
             try { return (await server.Anonymous.GetAsync("/api/info")).IsSuccessStatusCode; }
             catch (HttpRequestException) { return false; }
         }, 60, "the server to answer");
