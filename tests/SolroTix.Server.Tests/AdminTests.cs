@@ -21,7 +21,7 @@ public class AdminTests
         // On Linux the firewall is not managed.
         var firewall = (await admin.GetFromJsonAsync<JsonElement>("/api/admin/settings")).GetProperty("firewall");
         Assert.False(firewall.GetProperty("ok").GetBoolean());
-        Assert.Equal(En("srv.fwNotWindows"), firewall.GetProperty("message").GetString());
+        Assert.Equal(TestServer.En("srv.fwNotWindows"), firewall.GetProperty("message").GetString());
 
         var port = TestServer.FreePort();
         var settings = new { serverName = "Home", port, httpsPort = server.HttpsPort, discoveryEnabled = true,
@@ -82,13 +82,5 @@ public class AdminTests
         Assert.Equal(HttpStatusCode.BadRequest, foreign.StatusCode);
         license = await admin.GetFromJsonAsync<JsonElement>("/api/admin/license");
         Assert.Equal("free", license.GetProperty("plan").GetProperty("plan").GetString());
-    }
-
-    // A server string as the English strings file has it (the key itself while the file lacks it).
-    private static string En(string key)
-    {
-        var file = Path.Combine(TestServer.RepoRoot, "src", "wwwroot", "i18n", "srv.en.json");
-        return File.Exists(file) && JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(file))!
-            .TryGetValue(key, out var text) ? text : key;
     }
 }

@@ -123,6 +123,13 @@ public sealed class TestServer : IAsyncDisposable
         return await SignInAsync(username);
     }
 
+    // The English text the server answers with (the key itself while the strings file lacks it).
+    public static string En(string key, params object[] args)
+    {
+        L.Load(Path.Combine(RepoRoot, "src", "wwwroot"));
+        return L.T(key, args);
+    }
+
     public static async Task Until(Func<Task<bool>> condition, int seconds = 30, string what = "the condition")
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);

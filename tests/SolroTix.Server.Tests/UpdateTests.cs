@@ -24,9 +24,9 @@ public class UpdateTests
         Assert.Equal(HttpStatusCode.OK, res.StatusCode);
         Assert.Equal("0.19.0", (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("version").GetString());
         await AssertError(await admin.PostAsync("/api/admin/update/upload", new ByteArrayContent(Package("0.18.3"))),
-            T("srv.updateNotNewer", "0.18.3", "0.18.3"));
+            TestServer.En("srv.updateNotNewer", "0.18.3", "0.18.3"));
         await AssertError(await admin.PostAsync("/api/admin/update/upload", new ByteArrayContent(Encoding.UTF8.GetBytes("no zip"))),
-            T("srv.updateNotPackage"));
+            TestServer.En("srv.updateNotPackage"));
 
         var folder = Directory.CreateDirectory(Path.Combine(server.DataDir, "incoming")).FullName;
         File.WriteAllBytes(Path.Combine(folder, "next.zip"), Package("0.20.0"));
@@ -35,9 +35,9 @@ public class UpdateTests
         Assert.Equal(folder, status.GetProperty("folder").GetString());
         Assert.Equal("0.20.0", status.GetProperty("available").GetProperty("version").GetString());
 
-        await AssertError(await admin.PostAsJsonAsync("/api/admin/update/apply", new { }), T("srv.updateWindowsOnly"));
+        await AssertError(await admin.PostAsJsonAsync("/api/admin/update/apply", new { }), TestServer.En("srv.updateWindowsOnly"));
         await AssertError(await admin.PostAsync("/api/update/package", new ByteArrayContent(Package("0.20.0"))),
-            T("srv.updateWindowsOnly"));
+            TestServer.En("srv.updateWindowsOnly"));
     }
 
     [Fact]
@@ -68,13 +68,6 @@ public class UpdateTests
                 using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
                     writer.Write(text);
         return bytes.ToArray();
-    }
-
-    // The English text the server answers with (the key itself until the strings file has it).
-    private static string T(string key, params object[] args)
-    {
-        L.Load(Path.Combine(TestServer.RepoRoot, "src", "wwwroot"));
-        return L.T(key, args);
     }
 
     private static async Task AssertError(HttpResponseMessage res, string error)

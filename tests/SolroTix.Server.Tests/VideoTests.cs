@@ -1,8 +1,6 @@
 using System.Diagnostics;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Text.RegularExpressions;
+using static SolroTix.Server.Tests.AssetTests;
 
 namespace SolroTix.Server.Tests;
 
@@ -18,8 +16,8 @@ public class VideoTests
         var clip = Path.Combine(server.DataDir, "clip.avi");
         await Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "testsrc=duration=1:size=320x240:rate=10",
             "-f", "lavfi", "-i", "sine=duration=1", "-c:v", "mpeg4", "-c:a", "mp2", clip);
-        var video = await UploadAsync(client, "clip.avi", "video/x-msvideo", File.ReadAllBytes(clip));
-        var broken = await UploadAsync(client, "x.mp4", "video/mp4", "not a video at all"u8.ToArray());
+        var video = await UploadAsync(client, File.ReadAllBytes(clip), "clip.avi");
+        var broken = await UploadAsync(client, "not a video at all"u8.ToArray(), "x.mp4");
 
         var copy = Path.Combine(server.StoragePath, ".videos", "0", $"{video}.mp4");
         var mark = Path.Combine(server.StoragePath, ".videos", "0", $"{broken}.mp4.failed");
@@ -30,19 +28,6 @@ public class VideoTests
         // The worker passes again at once after each video; a failed one is not among them.
         await Task.Delay(3000);
         Assert.Single(Regex.Matches(server.Output, "Could not make a video copy"));
-    }
-
-    private static async Task<long> UploadAsync(HttpClient client, string name, string mimeType, byte[] bytes)
-    {
-        var sha256 = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
-        var created = await client.PostAsJsonAsync("/api/uploads",
-            new { fileName = name, size = bytes.Length, sha256, mimeType, takenAt = DateTime.UtcNow.AddDays(-1) });
-        var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("upload").GetString();
-        var patch = new HttpRequestMessage(HttpMethod.Patch, $"/api/uploads/{id}") { Content = new ByteArrayContent(bytes) };
-        patch.Headers.Add("Upload-Offset", "0");
-        var done = await (await client.SendAsync(patch)).Content.ReadFromJsonAsync<JsonElement>();
-        Assert.Equal("completed", done.GetProperty("status").GetString());
-        return done.GetProperty("id").GetInt64();
     }
 
     private static async Task<string> Run(string tool, params string[] args)

@@ -29,7 +29,6 @@ public sealed class AppDb(AppPaths paths) : DbContext
 
     protected override void OnModelCreating(ModelBuilder model)
     {
-        model.Entity<User>().HasIndex(u => u.Username).IsUnique();
         // Every request looks its device up by the token hash.
         model.Entity<Device>().HasIndex(d => d.TokenHash).IsUnique();
         model.Entity<Asset>().HasIndex(a => new { a.UserId, a.Sha256 });

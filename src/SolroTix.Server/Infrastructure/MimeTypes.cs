@@ -7,7 +7,7 @@ public static class MimeTypes
 {
     static readonly FileExtensionContentTypeProvider Known = new()
     {
-        Mappings = { [".heic"] = "image/heic", [".heif"] = "image/heif", [".dng"] = "image/x-adobe-dng" }
+        Mappings = { [".heic"] = "image/heic", [".heif"] = "image/heif" }
     };
 
     public static string For(string fileName)
