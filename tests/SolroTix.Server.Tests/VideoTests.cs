@@ -28,6 +28,12 @@ public class VideoTests
         // The worker passes again at once after each video; a failed one is not among them.
         await Task.Delay(3000);
         Assert.Single(Regex.Matches(server.Output, "Could not make a video copy"));
+
+        // A video uploaded after the worker's first pass gets its copy at a later pass, with no restart.
+        await Run("ffmpeg", "-v", "error", "-y", "-f", "lavfi", "-i", "testsrc=duration=2:size=160x120:rate=10", "-c:v", "mpeg4", clip);
+        var later = await UploadAsync(client, File.ReadAllBytes(clip), "later.avi");
+        var laterCopy = Path.Combine(server.StoragePath, ".videos", "0", $"{later}.mp4");
+        await TestServer.Until(() => Task.FromResult(File.Exists(laterCopy)), 120, "the later video's copy");
     }
 
     private static async Task<string> Run(string tool, params string[] args)

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using SolroTix.Server.Data;
 using SolroTix.Server.Infrastructure;
 
 namespace SolroTix.Server.Services;
@@ -7,12 +8,9 @@ namespace SolroTix.Server.Services;
 /// Ready-to-download copies of videos: an H.264/AAC MP4 per video, made by ffmpeg,
 /// one at a time (the worker decides when).
 /// </summary>
-public sealed class VideoCopies(SettingsStore settings, ILogger<VideoCopies> log)
+public sealed class VideoCopies(SettingsStore settings, IServiceScopeFactory scopes, ILogger<VideoCopies> log)
 {
     private const string FolderName = ".videos";
-
-    // The videos that want a copy, as of the last prune.
-    private HashSet<long> _wanted = [];
 
     /// <summary>
     /// In the storage itself, as the thumbnails are: the copies are bound to the videos in it.
@@ -30,14 +28,19 @@ public sealed class VideoCopies(SettingsStore settings, ILogger<VideoCopies> log
     /// <summary>Drops the copies and failure marks of videos that are gone.</summary>
     public void Prune(HashSet<long> alive)
     {
-        _wanted = alive;
         if (!Directory.Exists(Root)) return;
         foreach (var file in Directory.GetFiles(Root, "*", SearchOption.AllDirectories))
             if (long.TryParse(Path.GetFileName(file).Split('.')[0], out var id) && !alive.Contains(id))
                 File.Delete(file);
     }
 
-    public List<long> WantedIds() => [.. _wanted];
+    // The videos as they are now, so that one added since the last prune gets its copy at the next pass.
+    public List<long> WantedIds()
+    {
+        using var scope = scopes.CreateScope();
+        return [.. scope.ServiceProvider.GetRequiredService<AppDb>().Assets
+            .Where(a => a.DeletedAt == null && a.MimeType.StartsWith("video/")).Select(a => a.Id)];
+    }
 
     public bool Exists(long id) => File.Exists(PathFor(id));
 
