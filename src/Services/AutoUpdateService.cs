@@ -46,7 +46,7 @@ public sealed class AutoUpdateService : BackgroundService
                     var version = await up.DownloadLatest(http.CreateClient("updates"), stoppingToken);
                     if (version != null) log.LogInformation("Update {Version} downloaded", version);
                 }
-                catch (Exception e) when (e is not OperationCanceledException)
+                catch (Exception e) when (!stoppingToken.IsCancellationRequested)
                 {
                     nextCheck = DateTime.UtcNow.AddHours(1);
                     log.LogInformation("Update check failed: {Message}", e.Message);

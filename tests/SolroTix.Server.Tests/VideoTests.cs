@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text.RegularExpressions;
+using SolroTix.Server.Data;
 using static SolroTix.Server.Tests.AssetTests;
 
 namespace SolroTix.Server.Tests;
@@ -34,6 +35,18 @@ public class VideoTests
         var later = await UploadAsync(client, File.ReadAllBytes(clip), "later.avi");
         var laterCopy = Path.Combine(server.StoragePath, ".videos", "0", $"{later}.mp4");
         await TestServer.Until(() => Task.FromResult(File.Exists(laterCopy)), 120, "the later video's copy");
+
+        // A newer video whose file is away for now (its drive asleep) does not hold back the others.
+        await Task.Delay(3000);   // the worker's pass right after a copy has gone by
+        File.Delete(laterCopy);
+        await Task.Delay(8000);   // so has the storage check that the deletion starts
+        using (var db = server.OpenDb())
+        {
+            db.Assets.Add(new Asset { UserId = db.Users.Single().Id, RelativePath = "admin/away.mp4", MimeType = "video/mp4",
+                TakenAt = DateTime.UtcNow, UploadedAt = DateTime.UtcNow });
+            await db.SaveChangesAsync();
+        }
+        await TestServer.Until(() => Task.FromResult(File.Exists(laterCopy)), 120, "the later video's copy again");
     }
 
     private static async Task<string> Run(string tool, params string[] args)

@@ -51,7 +51,7 @@ public sealed class VideoCopyWorker : BackgroundService
                 if (todo.Count > 0 && DateTime.UtcNow >= toolsTried && copies.Ffmpeg() == null)
                 {
                     try { if (!await copies.EnsureTool(http.CreateClient("updates"), stoppingToken)) toolsTried = DateTime.UtcNow.AddHours(6); }
-                    catch (Exception ex) when (ex is not OperationCanceledException) { toolsTried = DateTime.UtcNow.AddHours(1); log.LogInformation("Video tool download failed: {Message}", ex.Message); }
+                    catch (Exception ex) when (!stoppingToken.IsCancellationRequested) { toolsTried = DateTime.UtcNow.AddHours(1); log.LogInformation("Video tool download failed: {Message}", ex.Message); }
                 }
 
                 // Also re-check, once a day, whether the tool has an update.
@@ -59,16 +59,16 @@ public sealed class VideoCopyWorker : BackgroundService
                 {
                     toolsCheckedAt = DateTime.UtcNow.AddDays(1);
                     try { await copies.EnsureTool(http.CreateClient("updates"), stoppingToken, updateCheck: true); }
-                    catch (Exception ex) when (ex is not OperationCanceledException) { toolsCheckedAt = DateTime.UtcNow.AddHours(2); log.LogInformation("Video tool update check failed: {Message}", ex.Message); }
+                    catch (Exception ex) when (!stoppingToken.IsCancellationRequested) { toolsCheckedAt = DateTime.UtcNow.AddHours(2); log.LogInformation("Video tool update check failed: {Message}", ex.Message); }
                 }
 
                 // Wait while an upload or a Google import is running: their files may still be half-written.
                 // The newest videos first.
                 var since = DateTime.UtcNow.AddMinutes(-2);
                 if (todo.Count > 0 && copies.Ffmpeg() != null && !import.IsBusy && !await db.Uploads.AnyAsync(u => u.UpdatedAt > since, stoppingToken)
-                    && await db.Assets.Where(a => todo.Contains(a.Id) && a.DeletedAt == null).OrderByDescending(a => a.TakenAt)
-                        .Select(a => new { a.Id, a.RelativePath }).FirstOrDefaultAsync(stoppingToken) is { } next
-                    && File.Exists(storage.Absolute(next.RelativePath)))
+                    && (await db.Assets.Where(a => todo.Contains(a.Id) && a.DeletedAt == null).OrderByDescending(a => a.TakenAt)
+                        .Select(a => new { a.Id, a.RelativePath }).ToListAsync(stoppingToken))
+                        .FirstOrDefault(a => File.Exists(storage.Absolute(a.RelativePath))) is { } next)
                 {
                     var sw = Stopwatch.StartNew();
                     if (await copies.Make(next.Id, storage.Absolute(next.RelativePath), stoppingToken))

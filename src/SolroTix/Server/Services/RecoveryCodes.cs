@@ -13,6 +13,8 @@ public sealed class RecoveryCodes
 {
     private readonly ConcurrentDictionary<string, Entry> _codes = new();
     private readonly ConcurrentDictionary<string, (string Email, DateTime Expires)> _pending = new();
+    // An entry is read, checked and written back as one step, so a new code or another try is not lost in between.
+    private readonly Lock _gate = new();
 
     private sealed record Entry(byte[] Hash, string? Email, DateTime Expires, int Tries);
 
@@ -27,12 +29,14 @@ public sealed class RecoveryCodes
     public string Issue(string key, string? email = null)
     {
         var code = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
+        using var held = _gate.EnterScope();
         _codes[key] = new Entry(SHA256.HashData(Encoding.UTF8.GetBytes(code)), email, DateTime.UtcNow.AddMinutes(15), 0);
         return code;
     }
 
     public (bool Ok, string? Email) Take(string key, string code)
     {
+        using var held = _gate.EnterScope();
         if (!_codes.TryGetValue(key, out var e) || e.Expires < DateTime.UtcNow)
         {
             _codes.TryRemove(key, out _);
@@ -58,6 +62,7 @@ public sealed class RecoveryCodes
     {
         var hash = SHA256.HashData(Encoding.UTF8.GetBytes((code ?? "").Trim()));
         var missed = new List<KeyValuePair<string, Entry>>();
+        using var held = _gate.EnterScope();
         foreach (var (key, e) in _codes)
         {
             if (!key.StartsWith(prefix, StringComparison.Ordinal)) continue;
