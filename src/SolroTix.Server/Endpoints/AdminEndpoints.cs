@@ -48,8 +48,8 @@ public static class AdminEndpoints
                 remoteMode    = license.Current.RemoteMode,
                 remoteCount   = settings.Current.ExternalUrls.Count,
                 storagePath   = settings.Current.StoragePath,
-                storageFree   = disk.Item1,
-                storageTotal  = disk.Item2,
+                storageFree   = disk.free,
+                storageTotal  = disk.total,
                 uploads       = await db.Uploads.CountAsync(),
                 users = users.Select(u => new
                 {

@@ -110,7 +110,7 @@ public static class AssetEndpoints
             {
                 var dims = store.Generate(a.Id, tmp);
                 if (dims is null) return Error(400, L.T("srv.badImage"));
-                a.ThumbState = 1;
+                a.ThumbState = ThumbState.Ready;
                 (a.Width, a.Height) = (w > 0 && h > 0) ? (w.Value, h.Value) : dims.Value;
                 a.ChangeSeq = seq.Next();
                 await db.SaveChangesAsync();

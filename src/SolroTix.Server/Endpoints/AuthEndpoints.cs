@@ -212,7 +212,7 @@ public static class AuthEndpoints
         {
             var deviceId = ctx.User.DeviceId();
             await db.Devices.Where(d => d.Id == deviceId).ExecuteDeleteAsync();
-            ctx.Response.Cookies.Delete("hf_token");
+            ctx.Response.Cookies.Delete(DeviceSessions.Cookie);
             return Results.Ok(new { ok = true });
         }).RequireAuthorization();
 
