@@ -7,13 +7,13 @@ using Microsoft.EntityFrameworkCore;
 
 namespace SolroTix.Server.Endpoints;
 
-/// <summary>Albumok végpontjai.</summary>
+/// <summary>The album endpoints.</summary>
 public static class Albums
 {
     const int MaxName = 80;
 
-    /// <summary>Azok az elemek, amik látszanak: az enyémek + családi csomagban a megosztott
-    /// albumokban lévők. Más user privát elemei soha.</summary>
+    /// <summary>The assets a user may see: their own, and on the family plan those in shared
+    /// albums. Never another user's private ones.</summary>
     public static Task<Asset?> ViewableAsset(AppDb db, long id, int uid, bool family)
         => db.Assets.FirstOrDefaultAsync(x =>
             x.Id == id && (x.UserId == uid
@@ -88,7 +88,7 @@ public static class Albums
             {
                 if (shared && !license.Current.Data.Family) return FamilyNotIncluded();
                 album.IsShared = shared;
-                // megosztás megszüntetésekor a mások elemei kikerülnek az albumból
+                // when sharing ends, the other users' items leave the album
                 if (!shared)
                     await db.AlbumItems.Where(i => i.AlbumId == id
                         && db.Assets.Any(s => s.Id == i.AssetId && s.UserId != uid))
@@ -121,7 +121,7 @@ public static class Albums
             var uid = ctx.User.UserId();
             var album = await db.Albums.FindAsync(id);
             if (album is null || !CanSee(album, uid)) return Api.Error(404, L.T("srv.albumNotFound"));
-            // családi csomag nélkül a megosztott album tartalmát nem adjuk vissza
+            // without the family plan a shared album's contents are not handed out
             if (album.IsShared && !license.Current.Data.Family) return FamilyNotIncluded();
             var rows = await db.AlbumItems.Where(i => i.AlbumId == id)
                 .Join(db.Assets, i => i.AssetId, s => s.Id, (i, s) => new { i, s })
@@ -166,7 +166,7 @@ public static class Albums
             var album = await db.Albums.FindAsync(id);
             if (album is null || !CanSee(album, uid)) return Api.Error(404, L.T("srv.albumNotFound"));
             var ids = (req.AssetIds ?? []).Distinct().Take(5000).ToList();
-            // a gazda mindenkit kivehet belőle, más (vendég) csak a sajátját
+            // the owner may take out anyone's items, anyone else (a guest) only their own
             var removed = await db.AlbumItems
                 .Where(i => i.AlbumId == id && ids.Contains(i.AssetId)
                     && (i.AddedByUserId == uid || album.OwnerId == uid))

@@ -90,7 +90,7 @@ public static class AssetEndpoints
             if (!File.Exists(path))
                 return Results.Json(new { message = L.T("srv.noThumbYet"), thumbState = a.ThumbState },
                     statusCode: 404);
-            // Miniaturbild ist unveränderlich → hart cachen.
+            // A thumbnail never changes → cache it hard.
             ctx.Response.Headers.CacheControl = "private, max-age=31536000, immutable";
             return Results.File(path, "image/jpeg", lastModified: File.GetLastWriteTimeUtc(path));
         });
@@ -126,7 +126,7 @@ public static class AssetEndpoints
             if (a is null) return Error(404, L.T("srv.fileNotFound"));
             if (a.DeletedAt is not null) return Ok(AssetDto.From(a)); // already in trash
             if (File.Exists(storage.Absolute(a.RelativePath)))
-                a.RelativePath = storage.MoveToTrash(a.RelativePath); // ins Papierkorb-Verzeichnis
+                a.RelativePath = storage.MoveToTrash(a.RelativePath); // into the bin folder
             a.DeletedAt = DateTime.UtcNow;
             a.ChangeSeq = seq.Next();
             await db.SaveChangesAsync();

@@ -30,7 +30,7 @@ public static class LicenseEndpoints
             });
         });
 
-        // Recheck now (explicit "Proveri sada" action).
+        // Recheck now (the explicit "Check now" action).
         admin.MapPost("/check", async (LicenseService license, CancellationToken ct) =>
         {
             await license.CheckOnce(ct, force: true);
