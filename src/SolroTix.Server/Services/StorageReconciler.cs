@@ -3,11 +3,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace SolroTix.Server.Services;
 
-////
-//// Notices that a photo was deleted straight from the folder, by
-//// whoever has the server's machine.
-////
-
 /// <summary>
 /// Notices that a photo was deleted straight from the folder, by
 /// whoever has the server's machine.
@@ -21,22 +16,16 @@ namespace SolroTix.Server.Services;
 /// </summary>
 public sealed class StorageReconciler : BackgroundService
 {
-    ////
-    //// A watcher says at once that a file has gone, but it can miss
-    //// events, and a mount may raise none at all. So the folder is also
-    //// checked every half hour.
-    ////
-
+    // A watcher says at once that a file has gone, but it can miss
+    // events, and a mount may raise none at all. So the folder is also
+    // checked every half hour.
     private static readonly TimeSpan Every = TimeSpan.FromMinutes(30);
 
-    ////
-    //// A watcher says a file is gone the moment it goes, often while more
-    //// changes are still coming. The check waits until the folder has been
-    //// quiet for a few seconds, so a copy of many files into the folder
-    //// leads to one check after a pause instead of one per file, and each
-    //// row is checked against the folder once more before it is changed.
-    ////
-
+    // A watcher says a file is gone the moment it goes, often while more
+    // changes are still coming. The check waits until the folder has been
+    // quiet for a few seconds, so a copy of many files into the folder
+    // leads to one check after a pause instead of one per file, and each
+    // row is checked against the folder once more before it is changed.
     private static readonly TimeSpan Settle = TimeSpan.FromSeconds(5);
     private readonly SemaphoreSlim _changed = new(0, 1);
     private FileSystemWatcher? _watcher;
@@ -83,13 +72,10 @@ public sealed class StorageReconciler : BackgroundService
         _watcher?.Dispose();
     }
 
-    ////
-    //// The watcher is the fast way to hear of a change. Anything that
-    //// fails to start it - the folder is gone, there is no permission,
-    //// the filesystem says no - is not the end of anything: the half-hour
-    //// check still runs.
-    ////
-
+    // The watcher is the fast way to hear of a change. Anything that
+    // fails to start it - the folder is gone, there is no permission,
+    // the filesystem says no - is not the end of anything: the half-hour
+    // check still runs.
     private void Watch()
     {
         string root = _storage.Root;

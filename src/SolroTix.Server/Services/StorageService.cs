@@ -2,13 +2,6 @@ using SolroTix.Server.Infrastructure;
 
 namespace SolroTix.Server.Services;
 
-////
-//// The one place that knows where storage is and what a file path may be.
-////
-//// A file path is always relative to the storage root, because the root can
-//// change and the rows in the database must not depend on it.
-////
-
 /// <summary>
 /// The one place that knows where storage is and what a file path may be.
 ///
@@ -17,12 +10,9 @@ namespace SolroTix.Server.Services;
 /// </summary>
 public sealed class StorageService
 {
-    ////
-    //// Deleted files live inside the same drive as the rest on purpose:
-    //// moving a file is then a rename and not a copy, and a "delete" that
-    //// returns immediately is what people expect of the button.
-    ////
-
+    // Deleted files live inside the same drive as the rest on purpose:
+    // moving a file is then a rename and not a copy, and a "delete" that
+    // returns immediately is what people expect of the button.
     public const string TrashDir = ".trash";
     private readonly SettingsStore _settings;
 
@@ -38,12 +28,9 @@ public sealed class StorageService
         return Path.GetFullPath(Path.Combine(Root, relativePath));
     }
 
-    ////
-    //// Invalid file characters and Windows name habits (leading or
-    //// trailing dots and spaces): the rest of the path is already built
-    //// from parts this server chose, only the name the user typed is free.
-    ////
-
+    // Invalid file characters and Windows name habits (leading or
+    // trailing dots and spaces): the rest of the path is already built
+    // from parts this server chose, only the name the user typed is free.
     public static string SafeFileName(string? name)
     {
         string s = Path.GetFileName((name ?? "").Replace('\\', '/')).Trim();
@@ -71,11 +58,9 @@ public sealed class StorageService
 
     public string? RestoreFromTrash(string trashRelativePath)
     {
-        ////
-        //// Put back where it was, which the deleted row still knows. If a
-        //// file has taken that name since, this one gets a numbered name:
-        //// what matters is that the file comes back.
-        ////
+        // Put back where it was, which the deleted row still knows. If a
+        // file has taken that name since, this one gets a numbered name:
+        // what matters is that the file comes back.
         string dest = trashRelativePath.StartsWith(TrashDir + "/")
             ? trashRelativePath[(TrashDir.Length + 1)..]
             : trashRelativePath;
@@ -89,10 +74,8 @@ public sealed class StorageService
         return MoveUnique(Absolute(relativePath), Path.GetDirectoryName(rel)!, Path.GetFileName(relativePath));
     }
 
-    ////
-    //// The destination folder is made now rather than trusted to exist,
-    //// because in the trash, or for a new month, it may not exist yet.
-    ////
+    // The destination folder is made now rather than trusted to exist,
+    // because in the trash, or for a new month, it may not exist yet.
     private string MoveUnique(string sourceAbs, string relDir, string fileName)
     {
         Directory.CreateDirectory(Path.Combine(Root, relDir));
@@ -120,12 +103,9 @@ public sealed class StorageService
         throw new IOException("Could not find a free name for " + fileName);
     }
 
-    ////
-    //// Write and delete a test file: the only reliable answer on a
-    //// mount, where permissions and "read-only" are not what the OS says
-    //// they are.
-    ////
-
+    // Write and delete a test file: the only reliable answer on a
+    // mount, where permissions and "read-only" are not what the OS says
+    // they are.
     public static string? CheckWritable(string path)
     {
         try
