@@ -170,14 +170,14 @@ public static class AuthEndpoints
             if (device.Kind == "web")
                 DeviceSessions.SetCookie(ctx, token);
 
-            var settings2 = settings.Current;
+            var s = settings.Current;
             return Results.Ok(new
             {
                 token,
                 deviceId = device.Id,
                 user = UserDto.From(user),
-                server = new { serverId = settings2.ServerId, serverName = settings2.ServerName,
-                               urls = settings2.AllExternalUrls() }
+                server = new { serverId = s.ServerId, serverName = s.ServerName,
+                               urls = s.AllExternalUrls() }
             });
         });
 

@@ -54,7 +54,7 @@ public sealed class RecoveryCodes
     }
 
     /// <summary>Keyless redeem of ANY live code whose key begins with
-    /// <paramref name="prefix"/> (e.g. "relogin|" — the key name contains a clock value
+    /// <paramref name="prefix"/> (e.g. "reset:" — the rest of the key names an account
     /// the client does not know): on a match the entry is removed and its FULL
     /// KEY is returned; expired entries met on the way are dropped. When nothing matches, every
     /// live entry under the prefix counts a failed try and is dropped after five, as in Take.</summary>

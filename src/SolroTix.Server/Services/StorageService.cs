@@ -52,8 +52,8 @@ public sealed class StorageService
         // Date folders follow the local time the photo was taken at, which
         // is the day people mean when they say when a photo is.
         DateTime day = takenAtUtc.ToLocalTime();
-        string clock = Path.Combine(userFolder, day.ToString("yyyy"), day.ToString("MM"));
-        return MoveUnique(tempPath, clock, fileName);
+        string folder = Path.Combine(userFolder, day.ToString("yyyy"), day.ToString("MM"));
+        return MoveUnique(tempPath, folder, fileName);
     }
 
     public string? RestoreFromTrash(string trashRelativePath)

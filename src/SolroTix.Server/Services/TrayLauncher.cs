@@ -115,14 +115,14 @@ public sealed class TrayLauncher(ILogger<TrayLauncher> log) : BackgroundService
         if (!WTSQueryUserToken(session, out var token)) return;
         try
         {
-            var done = CreateEnvironmentBlock(out var env, token, false) ? env : nint.Zero;
+            var environment = CreateEnvironmentBlock(out var env, token, false) ? env : nint.Zero;
             try
             {
                 var si = new STARTUPINFO { cb = Marshal.SizeOf<STARTUPINFO>(), lpDesktop = @"winsta0\default" };
                 var cmd = $"\"{Exe}\"";
                 if (CreateProcessAsUser(token, null, cmd, 0, 0, false,
                         CREATE_UNICODE_ENVIRONMENT | CREATE_NO_WINDOW,
-                        done, Path.GetDirectoryName(Exe), ref si, out var pi))
+                        environment, Path.GetDirectoryName(Exe), ref si, out var pi))
                 {
                     CloseHandle(pi.hProcess);
                     CloseHandle(pi.hThread);
@@ -131,7 +131,7 @@ public sealed class TrayLauncher(ILogger<TrayLauncher> log) : BackgroundService
                 else
                     log.LogWarning("Tray icon did not start: error {Code}", Marshal.GetLastWin32Error());
             }
-            finally { if (done != 0) DestroyEnvironmentBlock(done); }
+            finally { if (environment != 0) DestroyEnvironmentBlock(environment); }
         }
         finally { CloseHandle(token); }
     }

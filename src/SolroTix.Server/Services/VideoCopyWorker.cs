@@ -25,9 +25,9 @@ public sealed class VideoCopyWorker : BackgroundService
     {
         try { await Task.Delay(TimeSpan.FromSeconds(40), stoppingToken); }
         catch (OperationCanceledException) { return; }
-        var toolsTried = DateTime.MinValue;
-        var toolsCheckedAt = DateTime.UtcNow.AddMinutes(10);   // the server start already checked; don't check twice at once
-        var lastPruned = DateTime.MinValue;
+        var nextToolTry = DateTime.MinValue;
+        var nextToolCheck = DateTime.UtcNow.AddMinutes(10);   // the server start already checked; don't check twice at once
+        var nextPrune = DateTime.MinValue;
         while (!stoppingToken.IsCancellationRequested)
         {
             var again = false;
@@ -38,9 +38,9 @@ public sealed class VideoCopyWorker : BackgroundService
 
                 // Drop copies for videos that are gone; find what's wanted without its copy yet.
                 // (A video whose file is missing right now — asleep on its drive — keeps its copy.)
-                if (DateTime.UtcNow >= lastPruned)
+                if (DateTime.UtcNow >= nextPrune)
                 {
-                    lastPruned = DateTime.UtcNow.AddHours(6);
+                    nextPrune = DateTime.UtcNow.AddHours(6);
                     var alive = (await db.Assets.Where(a => a.DeletedAt == null && a.MimeType.StartsWith("video/")).Select(a => a.Id).ToListAsync(stoppingToken)).ToHashSet();
                     copies.Prune(alive);
                 }
@@ -48,18 +48,18 @@ public sealed class VideoCopyWorker : BackgroundService
                 var todo = wanted.Where(id => !copies.Exists(id) && !copies.Failed(id)).ToList();
 
                 // No video tool yet: fetch it, and after a failure try again later.
-                if (todo.Count > 0 && DateTime.UtcNow >= toolsTried && copies.Ffmpeg() == null)
+                if (todo.Count > 0 && DateTime.UtcNow >= nextToolTry && copies.Ffmpeg() == null)
                 {
-                    try { if (!await copies.EnsureTool(http.CreateClient("updates"), stoppingToken)) toolsTried = DateTime.UtcNow.AddHours(6); }
-                    catch (Exception ex) when (!stoppingToken.IsCancellationRequested) { toolsTried = DateTime.UtcNow.AddHours(1); log.LogInformation("Video tool download failed: {Message}", ex.Message); }
+                    try { if (!await copies.EnsureTool(http.CreateClient("updates"), stoppingToken)) nextToolTry = DateTime.UtcNow.AddHours(6); }
+                    catch (Exception ex) when (!stoppingToken.IsCancellationRequested) { nextToolTry = DateTime.UtcNow.AddHours(1); log.LogInformation("Video tool download failed: {Message}", ex.Message); }
                 }
 
                 // Also re-check, once a day, whether the tool has an update.
-                if (copies.Ffmpeg() != null && wanted.Count > 0 && DateTime.UtcNow >= toolsCheckedAt)
+                if (copies.Ffmpeg() != null && wanted.Count > 0 && DateTime.UtcNow >= nextToolCheck)
                 {
-                    toolsCheckedAt = DateTime.UtcNow.AddDays(1);
+                    nextToolCheck = DateTime.UtcNow.AddDays(1);
                     try { await copies.EnsureTool(http.CreateClient("updates"), stoppingToken, updateCheck: true); }
-                    catch (Exception ex) when (!stoppingToken.IsCancellationRequested) { toolsCheckedAt = DateTime.UtcNow.AddHours(2); log.LogInformation("Video tool update check failed: {Message}", ex.Message); }
+                    catch (Exception ex) when (!stoppingToken.IsCancellationRequested) { nextToolCheck = DateTime.UtcNow.AddHours(2); log.LogInformation("Video tool update check failed: {Message}", ex.Message); }
                 }
 
                 // Wait while an upload or a Google import is running: their files may still be half-written.
