@@ -72,8 +72,8 @@ public static class SetupCode
         {
             if (DateTime.UtcNow < _lockedUntil) return false;
             var ok = CryptographicOperations.FixedTimeEquals(
-                System.Text.Encoding.ASCII.GetBytes(given),
-                System.Text.Encoding.ASCII.GetBytes(Get(dataDir)));
+                Encoding.ASCII.GetBytes(given),
+                Encoding.ASCII.GetBytes(Get(dataDir)));
             if (ok) { _failures = 0; return true; }
             if (++_failures >= 10) { _failures = 0; _lockedUntil = DateTime.UtcNow.AddMinutes(15); }
             return false;

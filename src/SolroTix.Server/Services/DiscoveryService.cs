@@ -17,11 +17,11 @@ public sealed class DiscoveryService : BackgroundService
 
     private readonly SettingsStore _settings;
     private readonly RuntimeInfo _runtime;
-    private readonly Infrastructure.CertificateService _certs;
+    private readonly CertificateService _certs;
     private readonly ILogger<DiscoveryService> _log;
 
     public DiscoveryService(SettingsStore settings, RuntimeInfo runtime,
-        Infrastructure.CertificateService certs, ILogger<DiscoveryService> log)
+        CertificateService certs, ILogger<DiscoveryService> log)
     {
         _settings = settings; _runtime = runtime; _certs = certs; _log = log;
     }

@@ -1,4 +1,5 @@
 using SolroTix.Server.Data;
+using SolroTix.Server.Infrastructure;
 using Microsoft.EntityFrameworkCore;
 
 namespace SolroTix.Server.Services;
@@ -7,12 +8,12 @@ namespace SolroTix.Server.Services;
 public sealed class MaintenanceService : BackgroundService
 {
     private readonly IServiceScopeFactory _scopes;
-    private readonly Infrastructure.SettingsStore _settings;
+    private readonly SettingsStore _settings;
     private readonly ILogger<MaintenanceService> _log;
 
     public MaintenanceService(
         IServiceScopeFactory scopes,
-        Infrastructure.SettingsStore settings,
+        SettingsStore settings,
         ILogger<MaintenanceService> log)
     {
         _scopes = scopes; _settings = settings; _log = log;

@@ -56,7 +56,7 @@ public sealed class StorageService
         return MoveUnique(tempPath, folder, fileName);
     }
 
-    public string? RestoreFromTrash(string trashRelativePath)
+    public string RestoreFromTrash(string trashRelativePath)
     {
         // Put back where it was, which the deleted row still knows. If a
         // file has taken that name since, this one gets a numbered name:
