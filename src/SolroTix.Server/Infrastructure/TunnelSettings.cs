@@ -6,7 +6,7 @@ public sealed record TunnelSettings
 {
     public bool Enabled { get; set; }
 
-    // Where the TunnelRelay is listening.
+    // Where the frp server (frps) is listening.
     public string ServerAddr { get; set; } = "";
     public int ServerPort { get; set; } = 7000;
 
