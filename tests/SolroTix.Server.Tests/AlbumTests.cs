@@ -63,6 +63,7 @@ public class AlbumTests
             db.Albums.Add(album);
             db.SaveChanges();
             db.AlbumItems.Add(new AlbumItem { AlbumId = album.Id, AssetId = photo, AddedByUserId = 1, AddedAt = DateTime.UtcNow });
+            album.CoverAssetId = photo;
             db.SaveChanges();
             sharedId = album.Id;
         }
@@ -79,6 +80,10 @@ public class AlbumTests
         Assert.Equal(HttpStatusCode.NotFound, (await bob.DeleteAsync($"/api/albums/{own}")).StatusCode);
         // Nor can a photo of the shared album be opened without the plan.
         Assert.Equal(HttpStatusCode.NotFound, (await bob.GetAsync($"/api/assets/{photo}/original")).StatusCode);
+        // A guest takes out only what the guest added, and the owner's cover stays.
+        var removed = await Json(await bob.PostAsJsonAsync($"/api/albums/{sharedId}/items/remove", new { assetIds = new[] { photo } }));
+        Assert.Equal(0, removed.GetProperty("removed").GetInt32());
+        using (var db = server.OpenDb()) Assert.Equal(photo, db.Albums.Find(sharedId)!.CoverAssetId);
 
         var bobs = (await Json(await bob.PostAsJsonAsync("/api/albums", new { name = "Bob's" }))).GetProperty("id").GetInt32();
         var add = await Json(await bob.PostAsJsonAsync($"/api/albums/{bobs}/items", new { assetIds = new[] { photo } }));

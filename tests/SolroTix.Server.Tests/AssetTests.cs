@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -108,6 +109,16 @@ public class AssetTests
         Assert.True(put.GetProperty("changeSeq").GetInt64() > cursor);
         var thumb = await admin.GetAsync($"/api/assets/{first}/thumb");
         Assert.Equal("image/jpeg", thumb.Content.Headers.ContentType?.MediaType);
+        // A phone that drops off while sending a thumbnail leaves no part behind.
+        var upload = Path.Combine(server.StoragePath, ".thumbs", "0", $"{first}_u.jpg.upload");
+        using (var tcp = new TcpClient())
+        {
+            await tcp.ConnectAsync(IPAddress.Loopback, server.Port);
+            await tcp.GetStream().WriteAsync(Encoding.ASCII.GetBytes($"PUT /api/assets/{first}/thumb HTTP/1.1\r\nHost: x\r\n" +
+                $"Authorization: {admin.DefaultRequestHeaders.Authorization}\r\nContent-Length: 1000\r\n\r\npartial"));
+            await TestServer.Until(() => Task.FromResult(File.Exists(upload)), 10, "the thumbnail upload");
+        }
+        await TestServer.Until(() => Task.FromResult(!File.Exists(upload)), 10, "the part to go");
 
         // Another account sees none of it.
         await server.AddUserAsync("bob");

@@ -21,6 +21,7 @@ public sealed class TunnelTests
             new { enabled = true, serverAddr = addr, serverPort = 7000, token, remotePort = remote };
 
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync("/api/admin/tunnel", Body("not a host", remotePort, "secret"))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync("/api/admin/tunnel", Body("http://", remotePort, "secret"))).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync("/api/admin/tunnel", Body("127.0.0.1", 80, "secret"))).StatusCode);
         (await admin.PutAsJsonAsync("/api/admin/tunnel", Body("127.0.0.1", 7443, "secret"))).EnsureSuccessStatusCode();
         // Left empty, the token saved before is kept.

@@ -88,7 +88,7 @@ public static class AdminEndpoints
             var addr = (req.ServerAddr ?? "").Trim();
             if (addr.StartsWith("http://") ||
                 addr.StartsWith("https://"))
-                addr = new Uri(addr).Host;
+                addr = Uri.TryCreate(addr, UriKind.Absolute, out var uri) ? uri.Host : addr;
 
             if (req.Enabled && Uri.CheckHostName(addr) == UriHostNameType.Unknown)
                 return Api.Error(400, L.T("srv.vpsAddressRequired"));

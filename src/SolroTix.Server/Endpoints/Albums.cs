@@ -171,7 +171,8 @@ public static class Albums
                 .Where(i => i.AlbumId == id && ids.Contains(i.AssetId)
                     && (i.AddedByUserId == uid || album.OwnerId == uid))
                 .ExecuteDeleteAsync();
-            if (album.CoverAssetId is { } cover && ids.Contains(cover)) album.CoverAssetId = null;
+            if (album.CoverAssetId is { } cover && ids.Contains(cover)
+                && !await db.AlbumItems.AnyAsync(i => i.AlbumId == id && i.AssetId == cover)) album.CoverAssetId = null;
             album.UpdatedAt = DateTime.UtcNow;
             await db.SaveChangesAsync();
             return Results.Ok(new { removed });

@@ -104,10 +104,10 @@ public static class AssetEndpoints
 
             var tmp = store.PathFor(a.Id, 'u') + ".upload";
             Directory.CreateDirectory(Path.GetDirectoryName(tmp)!);
-            await using (var fs = File.Create(tmp))
-                await ctx.Request.Body.CopyToAsync(fs);
             try
             {
+                await using (var fs = File.Create(tmp))
+                    await ctx.Request.Body.CopyToAsync(fs);
                 var dims = store.Generate(a.Id, tmp);
                 if (dims is null) return Error(400, L.T("srv.badImage"));
                 a.ThumbState = ThumbState.Ready;

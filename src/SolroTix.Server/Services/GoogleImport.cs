@@ -89,9 +89,10 @@ public sealed class GoogleImport(
                 }
             }
 
-            var parts = pending.Select(ZipFile.OpenRead).ToList();
+            var parts = new List<ZipArchive>();
             try
             {
+                foreach (var part in pending) parts.Add(ZipFile.OpenRead(part));
                 var entries = parts.SelectMany(z => z.Entries).Where(e => IsMedia(e.Name)).ToList();
                 _total = entries.Count;
                 foreach (var e in entries)

@@ -162,7 +162,11 @@ public sealed class GooglePhotosPicker(
             using var req = new HttpRequestMessage(method, url);
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", job.Token);
             var res = await client.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
-            if (res.StatusCode != HttpStatusCode.Unauthorized) return res.EnsureSuccessStatusCode();
+            if (res.StatusCode != HttpStatusCode.Unauthorized)
+            {
+                try { return res.EnsureSuccessStatusCode(); }
+                catch { res.Dispose(); throw; }
+            }
             res.Dispose();
             job.State = "waitingToken";
             if (!await job.FreshToken.WaitAsync(TokenWait, ct)) throw new TokenExpiredException();

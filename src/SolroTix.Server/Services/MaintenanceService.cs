@@ -34,6 +34,7 @@ public sealed class MaintenanceService : BackgroundService
                 {
                     try { File.Delete(uploads.TempPath(up.Id)); } catch { /* already gone */ }
                     db.Uploads.Remove(up);
+                    UploadService.Locks.TryRemove(up.Id, out _);
                 }
                 if (stale.Count > 0)
                 {

@@ -86,9 +86,10 @@ public sealed class StorageReconciler : BackgroundService
         _watchedRoot = root;
         if (string.IsNullOrWhiteSpace(root) || !Directory.Exists(root)) return;
 
+        FileSystemWatcher? watcher = null;
         try
         {
-            var watcher = new FileSystemWatcher(root)
+            watcher = new FileSystemWatcher(root)
             {
                 IncludeSubdirectories = true,
                 InternalBufferSize = 64 * 1024,
@@ -105,6 +106,7 @@ public sealed class StorageReconciler : BackgroundService
         }
         catch (Exception ex)
         {
+            watcher?.Dispose();
             _log.LogInformation("Cannot watch the storage folder: {Message}", ex.Message);
         }
     }

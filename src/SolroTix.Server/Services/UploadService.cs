@@ -79,7 +79,7 @@ public sealed class UploadService(
     public const long MaxFileSize = 64L * 1024 * 1024 * 1024;
 
     // Serialises appends for one upload id.
-    static readonly ConcurrentDictionary<string, SemaphoreSlim> Locks = new();
+    internal static readonly ConcurrentDictionary<string, SemaphoreSlim> Locks = new();
 
     public string TempPath(string id) => Path.Combine(paths.UploadsDir, id + ".part");
 
@@ -132,6 +132,7 @@ public sealed class UploadService(
         DeleteTemp(id);
         db.Uploads.Remove(upload);
         await db.SaveChangesAsync();
+        Locks.TryRemove(id, out _);
         return Results.Ok(new { ok = true });
     }
 

@@ -116,6 +116,8 @@ public sealed class VideoCopies(SettingsStore settings, IServiceScopeFactory sco
         catch (OperationCanceledException)
         {
             p.Kill(entireProcessTree: true);
+            // Windows keeps the file open until ffmpeg has really gone.
+            p.WaitForExit();
             File.Delete(tmp);
             throw;
         }
