@@ -19,7 +19,7 @@ public sealed class TestServer : IAsyncDisposable
     public string StoragePath => Path.Combine(DataDir, "storage");
     public int Port { get; } = FreePort();
     public int HttpsPort { get; } = FreePort();
-    public int DiscoveryPort { get; } = FreePort();
+    public int DiscoveryPort { get; } = FreeUdpPort();
     public HttpClient Anonymous { get; }
     public string Output => _output.ToString();
     public bool HasExited => _process?.HasExited ?? true;
@@ -145,6 +145,13 @@ public sealed class TestServer : IAsyncDisposable
         using var tcp = new TcpListener(IPAddress.Loopback, 0);
         tcp.Start();
         return ((IPEndPoint)tcp.LocalEndpoint).Port;
+    }
+
+    // Discovery listens on UDP, where a port free for TCP may be another test server's discovery port.
+    private static int FreeUdpPort()
+    {
+        using var udp = new UdpClient(0);
+        return ((IPEndPoint)udp.Client.LocalEndPoint!).Port;
     }
 
     // A stand-in from stubs/, run with python3 until the test run ends.
